@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using OpenPatch;
 using Xunit;
 
 namespace OpenPatch.Tests
