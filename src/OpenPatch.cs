@@ -95,9 +95,10 @@ namespace OpenPatch
 									// above 7FFFFFFF throws and ends up in the catch at the
 									// bottom.
 									int addr = Convert.ToInt32(str.Replace(line, @"^([0-9A-Fa-f]+).*$", "$1"), 16);
-									string patchData = str.Replace(line, @"^[0-9A-Fa-f]+(.*)$", "$1");
-									// Every non-hex character after the offset is dropped, so
-									// spaces and separators between the byte pairs are ignored.
+									// A trailing "//" comment is cut off first.
+									string patchData = str.Replace(line, @"^[0-9A-Fa-f]+(.*?)(//.*)?$", "$1");
+									// Every other non-hex character after the offset is dropped,
+									// so spaces and separators between the byte pairs are ignored.
 									patchData = str.Replace(patchData, @"[^0-9A-Fa-f]", "");
 									// The run must hold whole bytes for both halves, so its length
 									// must be a multiple of four. Anything else stops the whole

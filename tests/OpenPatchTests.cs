@@ -71,7 +71,7 @@ namespace OpenPatch.Tests
 		[InlineData(false)]
 		public void PatchesTheListedFile(bool backup)
 		{
-			string file = Prepare("ほかのゲーム 00000000\n0 0000\n\nテストゲーム (cbf43926)\n0001 3233-5859\n8 395A\n\nもうひとつ\n");
+			string file = Prepare("ほかのゲーム 00000000\n0 0000\n\nテストゲーム (cbf43926)\n0001 3233-5859\t// 0018\n8 395A\n\nもうひとつ\n");
 			List<string> texts = Run(backup ? DialogResult.Yes : DialogResult.No, file);
 
 			Assert.Equal(new[] { "バックアップを作成しますか？", "パッチ完了！" }, texts);
