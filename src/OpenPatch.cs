@@ -24,7 +24,7 @@ namespace OpenPatch
 				return;
 			}
 
-			string fileName = @args[0];
+			string fileName = args[0];
 			string backupName = Path.GetFileNameWithoutExtension(fileName) + ".BAK";
 			string dirPath	  = Path.GetDirectoryName (fileName);
 			string backupPath = Path.Combine(dirPath, backupName);
@@ -83,23 +83,23 @@ namespace OpenPatch
 							//行頭にはパッチがあたるアドレス
 							//続いて書き換えるデータ。前半が旧データ、後半が新データ
 							//旧データと新データは同じ長さでなければならない
-							StringRegular str = new StringRegular();
+							StringRegular regular = new StringRegular();
 							// The block ends at the first truly empty line or at end of file. A
 							// line holding only spaces is not empty, so it fails the parse.
 							while((line = sr.ReadLine()) != null && line != "")
 							{
 								i++;
-								if(str.Match(line, @"^[0-9A-Fa-f]+"))
+								if(regular.Match(line, @"^[0-9A-Fa-f]+"))
 								{
 									// The offset is parsed as a signed 32-bit hex value. Anything
 									// above 7FFFFFFF throws and ends up in the catch at the
 									// bottom.
-									int addr = Convert.ToInt32(str.Replace(line, @"^([0-9A-Fa-f]+).*$", "$1"), 16);
+									int addr = Convert.ToInt32(regular.Replace(line, @"^([0-9A-Fa-f]+).*$", "$1"), 16);
 									// A trailing "//" comment is cut off first.
-									string patchData = str.Replace(line, @"^[0-9A-Fa-f]+(.*?)(//.*)?$", "$1");
+									string patchData = regular.Replace(line, @"^[0-9A-Fa-f]+(.*?)(//.*)?$", "$1");
 									// Every other non-hex character after the offset is dropped,
 									// so spaces and separators between the byte pairs are ignored.
-									patchData = str.Replace(patchData, @"[^0-9A-Fa-f]", "");
+									patchData = regular.Replace(patchData, @"[^0-9A-Fa-f]", "");
 									// The run must hold whole bytes for both halves, so its length
 									// must be a multiple of four. Anything else stops the whole
 									// run before the file is touched.

@@ -109,20 +109,20 @@ namespace OpenPatch.Tests
 		[Fact]
 		public void HandlesNullsInvalidPatternsAndArrays()
 		{
-			StringRegular str = new StringRegular();
-			Assert.Equal("", str.Replace((string)null, "a", "b"));
-			Assert.Equal("abc", str.Replace("abc", null, "x"));
-			Assert.Equal("", str.Replace("abc", "b", null));
-			Assert.Null(str.Replace("abc", "(", "x"));
-			Assert.Equal("a-c", str.Replace("abc", "(b)", "-"));
-			Assert.Equal(new[] { "ax", "cx" }, str.Replace(new[] { "ab", "cb" }, "b", "x"));
-			Assert.Equal(new[] { "ax" }, str.Replace(new[] { "ab" }, new[] { "b", "a" }, new[] { "x", "y" }));
+			StringRegular regular = new StringRegular();
+			Assert.Equal("", regular.Replace((string)null, "a", "b"));
+			Assert.Equal("abc", regular.Replace("abc", null, "x"));
+			Assert.Equal("", regular.Replace("abc", "b", null));
+			Assert.Null(regular.Replace("abc", "(", "x"));
+			Assert.Equal("a-c", regular.Replace("abc", "(b)", "-"));
+			Assert.Equal(new[] { "ax", "cx" }, regular.Replace(new[] { "ab", "cb" }, "b", "x"));
+			Assert.Equal(new[] { "ax" }, regular.Replace(new[] { "ab" }, new[] { "b", "a" }, new[] { "x", "y" }));
 
-			Assert.False(str.Match(null, "a"));
-			Assert.False(str.Match("abc", null));
-			Assert.False(str.Match("abc", "z"));
-			Assert.False(str.Match("abc", "("));
-			Assert.True(str.Match("abc", "x*"));
+			Assert.False(regular.Match(null, "a"));
+			Assert.False(regular.Match("abc", null));
+			Assert.False(regular.Match("abc", "z"));
+			Assert.False(regular.Match("abc", "("));
+			Assert.True(regular.Match("abc", "x*"));
 		}
 	}
 }
