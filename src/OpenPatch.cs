@@ -236,7 +236,7 @@ namespace OpenPatch
 			// A read past end of file returns -1 and counts as a mismatch.
 			if(res != -1 )
 			{
-				if(oldData==(byte)res)
+				if(oldData==res)
 				{
 					ret = true;
 				}
@@ -292,7 +292,7 @@ namespace OpenPatch
 			if(replaceStr == null)
 			{
 				// A null replacement returns an empty string instead of the input.
-				return replaceStr = "";
+				return "";
 			}
 			try
 			{
@@ -359,11 +359,8 @@ namespace OpenPatch
 			try
 			{
 				// Any successful match, even a zero-length one, counts as a match.
-				bool ret = 
-					System.Text.RegularExpressions.Match.Empty 
-					== System.Text.RegularExpressions.Regex.Match(baseStr, patternStr)
-					?false:true;
-				return ret;
+				return System.Text.RegularExpressions.Match.Empty
+					!= System.Text.RegularExpressions.Regex.Match(baseStr, patternStr);
 			}
 			catch(Exception)
 			{
